@@ -259,7 +259,8 @@ namespace Verse
         }
     }
 
-    public enum AltitudeLayer { MetaOverlays }
+    // 002 casts 12 where 001 and 004 name MetaOverlays, with the same offset.
+    public enum AltitudeLayer { MetaOverlays = 12 }
 
     public static class Altitudes
     {
