@@ -112,9 +112,9 @@ internal static class Program
         // 6. Glowers and one frame.
         PrintGlowersAndFrame(map);
 
-        // 7. The settings window, then save.
+        // 7. The settings window at its normal size, then save.
         Console.WriteLine("Settings window: " + mod.SettingsCategory());
-        mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
+        mod.DoSettingsWindowContents(new Rect(0f, 0f, 864f, 584f));
         Listing_Standard.Rows.ForEach(row => Console.WriteLine("  | " + row));
         string unused = string.Join(", ", Listing_Standard.Clicks.Concat(Listing_Standard.SliderValues.Keys));
         if (unused.Length > 0)

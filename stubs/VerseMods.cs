@@ -1,5 +1,6 @@
 // Stand-in for the game engine: a mod's content pack, its settings file and the settings window's
-// listing. Listing_Standard draws nothing; it records its rows and applies input set beforehand.
+// listing. Listing_Standard draws nothing; it records its rows, marks those below its rect as clipped
+// and applies input set beforehand to the others.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -146,10 +147,23 @@ namespace Verse
         public static readonly Dictionary<string, float> SliderValues = new Dictionary<string, float>();
 
         private string section = "";
+        private float height;
+
+        /// <summary>The height used so far, clipped rows included.</summary>
+        public float CurHeight { get; private set; }
 
         public void Begin(Rect rect)
         {
             Rows.Clear();
+            height = rect.height;
+            CurHeight = 0f;
+        }
+
+        /// <summary>Takes a row's height and tells whether the row still lies inside the rect given to Begin.</summary>
+        private bool Fits(float rowHeight)
+        {
+            CurHeight += rowHeight;
+            return CurHeight <= height;
         }
 
         public void End()
@@ -159,20 +173,26 @@ namespace Verse
         public void Label(string label)
         {
             section = label;
-            Rows.Add(label);
+            Rows.Add((Fits(24f) ? "" : "(clipped) ") + label);
         }
 
         public void GapLine()
         {
-            Rows.Add("----");
+            Rows.Add((Fits(12f) ? "" : "(clipped) ") + "----");
         }
 
         public void Gap(float gapHeight)
         {
+            CurHeight += gapHeight;
         }
 
         public void CheckboxLabeled(string label, ref bool checkOn, string tooltip = null)
         {
+            if (!Fits(24f))
+            {
+                Rows.Add("(clipped) " + label);
+                return;
+            }
             if (Clicks.Remove(section + "/" + label.Trim()))
             {
                 checkOn = !checkOn;
@@ -182,6 +202,11 @@ namespace Verse
 
         public float SliderLabeled(string label, float value, float min, float max, float labelPct = 0.5f, string tooltip = null)
         {
+            if (!Fits(24f))
+            {
+                Rows.Add("(clipped) " + label);
+                return value;
+            }
             string key = section + "/" + label.Trim();
             foreach (KeyValuePair<string, float> input in SliderValues)
             {
@@ -194,6 +219,18 @@ namespace Verse
             }
             Rows.Add(label + " <" + value.ToString("0.###", CultureInfo.InvariantCulture) + ">");
             return value;
+        }
+    }
+
+    /// <summary>A scroll view draws nothing here: what lies inside its view rect can be scrolled to, so is not clipped.</summary>
+    public static class Widgets
+    {
+        public static void BeginScrollView(Rect outRect, ref Vector2 scrollPosition, Rect viewRect, bool showScrollbars = true)
+        {
+        }
+
+        public static void EndScrollView()
+        {
         }
     }
 }

@@ -29,6 +29,12 @@ namespace NoFungalGlowGrid
         /// </summary>
         public static NoFungalGlowGridSettings Settings;
 
+        private static Vector2 scrollPosition;
+
+        // The six rows are taller than the window, so they sit in a scroll view. Its height is
+        // the one the last draw used, and starts tall enough for every row on the first draw.
+        private static float scrollViewHeight = 1000f;
+
         public NoFungalGlowGridMod(ModContentPack content) : base(content)
         {
             // Settings are assigned before the patches are applied, so the RegisterGlower prefix
@@ -51,7 +57,9 @@ namespace NoFungalGlowGrid
             // most one refresh runs per window draw, however many controls changed.
             bool settingsChanged = false;
             Listing_Standard listing = new Listing_Standard();
-            listing.Begin(inRect);
+            Rect viewRect = new Rect(0f, 0f, inRect.width - 16f, scrollViewHeight);
+            Widgets.BeginScrollView(inRect, ref scrollPosition, viewRect);
+            listing.Begin(viewRect);
 
             listing.Label("Per-plant fungal light controls");
             listing.GapLine();
@@ -65,7 +73,9 @@ namespace NoFungalGlowGrid
 
             listing.GapLine();
             listing.Label("Fake glow overlay draws a soft visual glow without GlowGrid lighting. Real CompGlower enables vanilla lighting and gameplay glow calculations.");
+            scrollViewHeight = listing.CurHeight;
             listing.End();
+            Widgets.EndScrollView();
 
             // RimWorld calls this method on every GUI frame while the window is open, so
             // refreshing only on a detected change avoids rescanning every map each frame.

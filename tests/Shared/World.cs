@@ -91,11 +91,11 @@ public sealed class World
 
     public List<DrawnMesh> Printed() => Map.mapDrawer.Sections.Cast<SectionLayer>().SelectMany(s => s.Printed).ToList();
 
-    /// <summary>Draws the settings window once, with checkbox clicks given as "Plant/label".</summary>
+    /// <summary>Draws the settings window once at its normal size, with checkbox clicks given as "Plant/label".</summary>
     public void Window(params string[] clicks)
     {
         Listing_Standard.Clicks.AddRange(clicks);
-        Mod.DoSettingsWindowContents(new Rect(0f, 0f, 600f, 800f));
+        Mod.DoSettingsWindowContents(new Rect(0f, 0f, 864f, 584f));
         Assert.Empty(Listing_Standard.Clicks);
     }
 
