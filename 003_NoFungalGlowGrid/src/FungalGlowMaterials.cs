@@ -58,8 +58,8 @@ public static class FungalGlowMaterials
             {
                 // Pixel centers map onto -1..1, so the glow is a circle touching the texture's
                 // edges; the corners fall outside it and stay fully transparent.
-                float nx = ((float)x + 0.5f) / 64f * 2f - 1f;
-                float ny = ((float)y + 0.5f) / 64f * 2f - 1f;
+                float nx = (x + 0.5f) / 64f * 2f - 1f;
+                float ny = (y + 0.5f) / 64f * 2f - 1f;
                 float dist = Mathf.Sqrt(nx * nx + ny * ny);
                 float t = Mathf.Clamp01(1f - dist);
                 // Smoothstep softens the falloff. A distance of 0.5 gives t = 0.5, and a distance
