@@ -346,11 +346,11 @@ namespace NoFungalGlowGrid
             if (targetDefs == null || targetDefs.Length == 0)
                 targetDefs = FungalGlowUtility.TargetDefs();
 
-            var mapRect = Find.CameraDriver.CurrentViewRect;
+            var viewRect = Find.CameraDriver.CurrentViewRect;
             // The view rectangle is widened by two cells and clipped to the map, so plants just
             // off screen still draw glow that spills into view.
-            mapRect = mapRect.ExpandedBy(2);
-            var cellRect = mapRect.ClipInsideMap(map);
+            viewRect = viewRect.ExpandedBy(2);
+            var cellRect = viewRect.ClipInsideMap(map);
             for (var t = 0; t < targetDefs.Length; t++)
             {
                 var def = targetDefs[t];
@@ -364,7 +364,7 @@ namespace NoFungalGlowGrid
                     var thing = things[i];
                     // Skips plants that are despawned, on another map, outside the widened view,
                     // or under fog, so no glow reveals hidden plants.
-                    if (thing == null || !thing.Spawned || thing.Map != map || !cellRect.Contains(thing.Position) || GridsUtility.Fogged(thing.Position, map))
+                    if (thing == null || !thing.Spawned || thing.Map != map || !cellRect.Contains(thing.Position) || thing.Position.Fogged(map))
                         continue;
                     // The glow is drawn immediately each frame rather than baked into a map mesh.
                     // Toggling the visual flag therefore takes effect on the next frame.
