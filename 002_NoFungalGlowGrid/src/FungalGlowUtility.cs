@@ -115,25 +115,23 @@ namespace NoFungalGlowGrid
                 var things = map.listerThings.AllThings;
                 for (int i = 0; i < things.Count; i++)
                 {
-                    var glower = things[i] as ThingWithComps;
-                    if (glower == null || glower.def == null || !IsTargetDef(glower.def.defName))
+                    var thing = things[i] as ThingWithComps;
+                    if (thing == null || thing.def == null || !IsTargetDef(thing.def.defName))
                     {
                         continue;
                     }
 
                     // Marks the cell's thing mesh for a rebuild so the overlay's PostPrintOnto
                     // runs again and shows or hides the glow.
-                    map.mapDrawer.MapMeshDirty(glower.Position, MapMeshFlagDefOf.Things);
+                    map.mapDrawer.MapMeshDirty(thing.Position, MapMeshFlagDefOf.Things);
 
-                    var comp = glower.GetComp<CompGlower>();
+                    var comp = thing.GetComp<CompGlower>();
                     if (comp == null || map.glowGrid == null)
                     {
                         continue;
                     }
 
-                    bool compGlowEnabled = CompGlowEnabled(glower.def.defName);
-
-                    if (compGlowEnabled)
+                    if (CompGlowEnabled(thing.def.defName))
                     {
                         // When the light source reports it is glowing it is registered directly;
                         // otherwise UpdateLit lets the component settle its own lit state.
