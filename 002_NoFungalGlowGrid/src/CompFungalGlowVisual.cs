@@ -5,6 +5,7 @@
  * shared static class builds one radial falloff texture and caches one material per color and
  * opacity pair.
  */
+using System.Collections.Generic;
 using RimWorld;
 using UnityEngine;
 using Verse;
@@ -159,8 +160,7 @@ namespace NoFungalGlowGrid
         /// this texture while the game loads rather than at first draw.
         /// </summary>
         private static readonly Texture2D GlowTexture = CreateGlowTexture();
-        private static readonly System.Collections.Generic.Dictionary<string, Material> Materials =
-            new System.Collections.Generic.Dictionary<string, Material>();
+        private static readonly Dictionary<string, Material> Materials = new Dictionary<string, Material>();
 
         private static Texture2D CreateGlowTexture()
         {
